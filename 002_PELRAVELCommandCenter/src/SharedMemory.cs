@@ -129,6 +129,24 @@ namespace PELRAVEL.CommandCenter
         internal float OCOV_TWCL;
     }
 
+    /// <summary>
+    /// Index of an MCCOC_SHARED_MEMORY value; 0..32 are the settable entries of SetEntryValue.
+    /// </summary>
+    internal enum MCCOCSharedMemoryEntry
+    {
+        OC_READ_FVB_VOLTAGE = 33
+    }
+
+    /// <summary>
+    /// dwStatus that the Control Center writes after a commit; 0 is the cleared status.
+    /// </summary>
+    internal enum MCCOCSharedMemStatusMsg : uint
+    {
+        PELRAVEL_SET_DONE = 1,
+        PELRAVEL_SET_FAIL = 2,
+        PELRAVEL_SET_DONE_RESET = 3
+    }
+
     [Serializable]
     [System.Xml.Serialization.XmlRoot("InfoEntry")]
     public class MCCHMInfoEntry : System.Xml.Serialization.IXmlSerializable

@@ -1,0 +1,40 @@
+// Stand-in for the Windows Firewall COM type library (NetFwTypeLib), which is not on this machine.
+// It holds only the interfaces, members and enum value that MCCRSListener.OpenFirewall uses, so
+// the server compiles; under Mono the firewall COM object cannot be created, getFWInstance
+// returns null and OpenFirewall returns before any of these is called.
+using System.Collections;
+
+namespace NetFwTypeLib
+{
+    public enum NET_FW_IP_PROTOCOL_
+    {
+        NET_FW_IP_PROTOCOL_TCP = 6
+    }
+
+    public interface INetFwMgr
+    {
+        INetFwPolicy LocalPolicy { get; }
+    }
+
+    public interface INetFwPolicy
+    {
+        INetFwProfile CurrentProfile { get; }
+    }
+
+    public interface INetFwProfile
+    {
+        INetFwOpenPorts GloballyOpenPorts { get; }
+    }
+
+    public interface INetFwOpenPorts : IEnumerable
+    {
+        void Add(INetFwOpenPort port);
+    }
+
+    public interface INetFwOpenPort
+    {
+        string Name { get; set; }
+        int Port { get; set; }
+        NET_FW_IP_PROTOCOL_ Protocol { get; set; }
+    }
+}
