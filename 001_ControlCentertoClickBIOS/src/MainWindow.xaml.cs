@@ -368,6 +368,8 @@ namespace ControlCenter_to_ClickBIOS
             if (icmdType == CONTROLCENTER)                  //C to C
             {
                 ImgSrc = new BitmapImage(new Uri("image\\Click_Bios\\CBBG.bmp", UriKind.Relative));
+                Canvas_GIF.Children.Add(ImageGIFLoad);
+                ImageGIFLoad.Source = ImgSrc;
                 ImageGIFLoad.Height = 290 / dDisplaySize;
                 ImageGIFLoad.Width = 540 / dDisplaySize;
                 Canvas.SetLeft(ImageGIFLoad, dLeft + 241 / dDisplaySize);
