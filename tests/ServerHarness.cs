@@ -28,6 +28,11 @@ namespace PELRAVEL.CommandCenter.Tests
 
         internal ServerHarness(bool monitorOnly = false)
         {
+            // Exit, closing and Restart abort a running listener thread; under Mono an abort in
+            // the middle of logging can leave MCCRS.log locked for the rest of the process, so
+            // each server starts on a new log file.
+            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "MCCRS.log"));
+
             Settings.Default.IPAddress = "127.0.0.1";
             Settings.Default.Port = FreePort();
             Settings.Default.Key = KEY;
@@ -105,7 +110,20 @@ namespace PELRAVEL.CommandCenter.Tests
         /// </summary>
         internal T Item<T>(string name) where T : ToolStripItem
         {
-            return (T)this.Form.notifyIcon.ContextMenuStrip.Items.Find(name, true)[0];
+            return (T)Find(this.Form.notifyIcon.ContextMenuStrip.Items, name);
+        }
+
+        private static ToolStripItem Find(ToolStripItemCollection items, string name)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripItem found = item.Name == name ? item : null;
+                if (found == null && item is ToolStripDropDownItem)
+                    found = Find(((ToolStripDropDownItem)item).DropDownItems, name);
+                if (found != null)
+                    return found;
+            }
+            return null;
         }
 
         internal void OnUi(MethodInvoker action)
@@ -166,12 +184,22 @@ namespace PELRAVEL.CommandCenter.Tests
         }
 
         /// <summary>
-        /// Leaves through the tray's Exit item, unless the test already closed the form.
+        /// Leaves through the tray's Exit item, unless the test already closed the form. The
+        /// listener is stopped and its thread let end first: Exit aborts a listener thread that is
+        /// still running, which under Mono can lock MCCRS.log or crash the process (README, Known
+        /// issue); the tests of Exit, closing and Restart take that path themselves.
         /// </summary>
         public void Dispose()
         {
             if (!this.Form.IsDisposed)
+            {
+                BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+                MCCRSListener listener = (MCCRSListener)typeof(PELRAVELCommandCenterRemoteServer).GetField("marsListener", field).GetValue(this.Form);
+                Thread listenerThread = (Thread)typeof(PELRAVELCommandCenterRemoteServer).GetField("listenerThread", field).GetValue(this.Form);
+                OnUi(listener.StopListening);
+                listenerThread.Join(10000);
                 OnUi(delegate() { Item<ToolStripMenuItem>("toolStripMenuItemExit").PerformClick(); });
+            }
             this.uiThread.Join(10000);
             Application.ThreadException -= this.Form.UnhandledExceptionHandler;
         }

@@ -493,6 +493,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             this.ShowInTaskbar = false;
             this.Text = "PELRAVEL Command Center Remote Server";
             this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.PELRAVELCommandCenterRemoteServer_OnFormClosing);
             this.contextMenuStrip.ResumeLayout(false);
             this.ResumeLayout(false);
         }
