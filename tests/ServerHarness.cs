@@ -22,6 +22,7 @@ namespace PELRAVEL.CommandCenter.Tests
     internal sealed class ServerHarness : IDisposable
     {
         internal const string KEY = "test-key";
+        internal static readonly string Log = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "MCCRS.log");
 
         internal readonly PELRAVELCommandCenterRemoteServer Form;
         private readonly Thread uiThread;
@@ -31,7 +32,7 @@ namespace PELRAVEL.CommandCenter.Tests
             // Exit, closing and Restart abort a running listener thread; under Mono an abort in
             // the middle of logging can leave MCCRS.log locked for the rest of the process, so
             // each server starts on a new log file.
-            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "MCCRS.log"));
+            File.Delete(Log);
 
             Settings.Default.IPAddress = "127.0.0.1";
             Settings.Default.Port = FreePort();

@@ -11,8 +11,6 @@ namespace PELRAVEL.CommandCenter.Tests
 {
     public class TrayTests
     {
-        static readonly string Log = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "MCCRS.log");
-
         [Fact]
         public void MonitorOnlyClickFlipsTheSavedSettingAndCheckMark()
         {
@@ -155,7 +153,7 @@ namespace PELRAVEL.CommandCenter.Tests
                     return null;
                 });
                 server.OnUi(report.Close);
-                Assert.Contains(message, File.ReadAllText(Log));
+                Assert.Contains(message, File.ReadAllText(ServerHarness.Log));
             }
         }
 
@@ -169,7 +167,7 @@ namespace PELRAVEL.CommandCenter.Tests
                 server.Enter("toolStripTextBoxAddress", address);
                 MethodInfo click = typeof(PELRAVELCommandCenterRemoteServer).GetMethod("notifyIcon_MouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
                 server.OnUi(delegate() { click.Invoke(server.Form, new object[] { server.Form.notifyIcon, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }); });
-                Assert.DoesNotContain("System tray left click", File.ReadAllText(Log));
+                Assert.DoesNotContain("System tray left click", File.ReadAllText(ServerHarness.Log));
             }
         }
     }
