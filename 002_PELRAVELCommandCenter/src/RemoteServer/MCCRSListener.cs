@@ -521,7 +521,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 									if(Int32.Parse(newkey) == (Int32) MCCOCSharedMemoryEntry.OC_READ_FVB_VOLTAGE)
 										readingFVB = true;
 
-									mcOC.SetEntryValue(Int32.Parse(newkey), float.Parse(parameters.GetValues(i)[0]));
+									mcOC.SetEntryValue(Int32.Parse(newkey), float.Parse(parameters.GetValues(i)[0], System.Globalization.CultureInfo.InvariantCulture));
 								}
 								mcOC.CommitChanges();
 
@@ -646,14 +646,32 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 					break;
 
 				case "/SHUTDOWN":
+					if (Settings.Default.MonitorOnly)
+					{
+						responseString = sendError(ERR_ACCESS_DENIED);
+						setResponseStatus(response, HttpStatusCode.Forbidden, responseString);
+						break;
+					}
 					responseString = processMediaCommand("/SHUTDOWN");
 					break;
 
 				case "/REBOOT":
+					if (Settings.Default.MonitorOnly)
+					{
+						responseString = sendError(ERR_ACCESS_DENIED);
+						setResponseStatus(response, HttpStatusCode.Forbidden, responseString);
+						break;
+					}
 					responseString = processMediaCommand("/REBOOT");
 					break;
 				
 				case "/CLEARCMOS":
+					if (Settings.Default.MonitorOnly)
+					{
+						responseString = sendError(ERR_ACCESS_DENIED);
+						setResponseStatus(response, HttpStatusCode.Forbidden, responseString);
+						break;
+					}
 					responseString = processMediaCommand("/CLEARCMOS");
 					break;
 				
@@ -723,7 +741,6 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 			}
 			catch (Exception ex)
 			{
-				shouldListen = false;
 				MCCRSLogger.LogError(ex);
 			}
 		}
@@ -875,6 +892,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 				if(ccKey != null)
 				{
 					ccPath = ccKey.GetValue("WorkDir").ToString();
+					ccKey.Close();
 				}
 				else
 				{

@@ -55,14 +55,14 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             // reports "Server not listening".
             try
             {
+                // The log is cleared before the listener thread starts, so that thread's first
+                // lines, a startup error among them, stay in it.
+                MCCRSLogger.ClearLog();
+
                 this.marsListener = new MCCRSListener(this);
             
                 this.listenerThread = new Thread(new ThreadStart(this.marsListener.StartListening));
                 this.listenerThread.Start();
-            
-                // Reached only when the listener and thread started without throwing. A failed
-                // startup skips ClearLog and logs the error instead.
-                MCCRSLogger.ClearLog();
             }
             catch (Exception ex)
             {
