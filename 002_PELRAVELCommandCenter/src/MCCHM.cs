@@ -383,10 +383,8 @@ namespace PELRAVEL.CommandCenter
             {
                 string ret = header.ToString();
                 ret += "\n";
-                for (int i = 0; i < header.OCOVEntryCount; i++)
+                for (int i = 0; i < this.OCOVEntries.Length; i++)
                 {
-                    // Indexes the filtered OCOVEntries list up to the header count, so a
-                    // filtered-out record makes this throw and fall back to the type name.
                     ret += this.OCOVEntries[i].ToString();
                     ret += "\n";
                 }
@@ -426,11 +424,9 @@ namespace PELRAVEL.CommandCenter
             serializer.Serialize(writer, Header);
 
             writer.WriteStartElement("OCOVEntries");
-            for (int i = 0; i < Header.OCOVEntryCount; i++)
+            for (int i = 0; i < OCOVEntries.Length; i++)
             {
                 serializer = new XmlSerializer(typeof(MCCHMOCOVEntry));
-                // Indexes the filtered OCOVEntries list by the header count, so output fails if
-                // any record was filtered out.
                 serializer.Serialize(writer, OCOVEntries[i]);
             }
             writer.WriteEndElement();
@@ -462,8 +458,8 @@ namespace PELRAVEL.CommandCenter
 
         /// <summary>
         /// Each section is optional: when its wrapper element is missing, that array keeps its
-        /// previous value. Every section is still followed by one Read, whether it was found or
-        /// not.
+        /// previous value. A list's end tag is read only when the list has one, not after an
+        /// empty or missing list.
         /// </summary>
         void IXmlSerializable.ReadXml(System.Xml.XmlReader reader)
         {
@@ -493,7 +489,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 ocovEntries = ocovEntryList.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "OCOVEntries")
+                reader.Read();
 
             //monitorEntries
             if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "MonitorEntries")
@@ -509,7 +506,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 monitorEntries = monitorEntryList.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "MonitorEntries")
+                reader.Read();
 
             //infoEntries
             if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "InfoEntries")
@@ -525,7 +523,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 infoEntries = infoEntryList.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "InfoEntries")
+                reader.Read();
 
             //dramEntries
             if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "DRAMEntries")
@@ -541,7 +540,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 dramEntries = dramEntryList.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "DRAMEntries")
+                reader.Read();
 
             // Consumes the closing tag of the enclosing element opened by the first
             // ReadStartElement.

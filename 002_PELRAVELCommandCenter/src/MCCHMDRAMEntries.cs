@@ -80,7 +80,9 @@ namespace PELRAVEL.CommandCenter
                 this.DRAMEntries = entries.ToArray();
      
             }
-            reader.Read();
+            // An empty DRAMEntries element has no end tag of its own to step past.
+            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "DRAMEntries")
+                reader.Read();
             reader.ReadEndElement();
         }
 

@@ -65,8 +65,10 @@ namespace PELRAVEL.CommandCenter
         OCOVEntries = mccmOCOVEntriesList.ToArray();
       }
 
-      // Moves past the closing OCOVEntries tag so ReadEndElement closes the outer wrapper.
-      reader.Read();
+      // Moves past the closing OCOVEntries tag, where there is one, so ReadEndElement closes the
+      // outer wrapper.
+      if ((reader.NodeType == XmlNodeType.EndElement) && (reader.LocalName == "OCOVEntries"))
+        reader.Read();
       reader.ReadEndElement();
     }
 

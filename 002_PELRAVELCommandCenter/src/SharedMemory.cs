@@ -254,7 +254,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 this.InfoEntries = entries.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.LocalName == "InfoEntries")
+                reader.Read();
             reader.ReadEndElement();
         }
         System.Xml.Schema.XmlSchema System.Xml.Serialization.IXmlSerializable.GetSchema()
@@ -401,7 +402,8 @@ namespace PELRAVEL.CommandCenter
                 }
                 this.MonitorEntries = entries.ToArray();
             }
-            reader.Read();
+            if (reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.LocalName == "MonitorEntries")
+                reader.Read();
             reader.ReadEndElement();
         }
         System.Xml.Schema.XmlSchema System.Xml.Serialization.IXmlSerializable.GetSchema()
@@ -438,7 +440,7 @@ namespace PELRAVEL.CommandCenter
 
         private IntPtr hMMF = IntPtr.Zero;
         public UInt32 AllocationGranularity;
-	private BinaryFormatter Formatter = new BinaryFormatter();
+	private BinaryFormatter Formatter = new BinaryFormatter { Binder = new SharedMemoryBinder() };
 			
         internal SharedMemory(string name, Win32API.FileMapAccess accessLevel)
         {
@@ -549,7 +551,7 @@ namespace PELRAVEL.CommandCenter
             {
                 // calaulate offset from the start of hMMF and offset from the start of pView
                 Int64 baseOffset = (offset / this.AllocationGranularity) * this.AllocationGranularity;
-                Int64 bytesToMap = size;
+                Int64 bytesToMap = (offset % this.AllocationGranularity) + size;
                 Int64 viewOffset = offset - baseOffset;
 
                 // map the view
@@ -563,7 +565,7 @@ namespace PELRAVEL.CommandCenter
                 unsafe
                 {
                     byte* ptr = (byte*)pView.ToPointer() + viewOffset;
-                    UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, bytesToMap, bytesToMap, FileAccess.Read);
+                    UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, size, size, FileAccess.Read);
                     object obj = Formatter.Deserialize(stream);
                     return obj;
                 }
@@ -588,11 +590,11 @@ namespace PELRAVEL.CommandCenter
             {
                 // calaulate offset from the start of hMMF and offset from the start of pView
                 Int64 baseOffset = (offset / this.AllocationGranularity) * this.AllocationGranularity;
-                Int64 bytesToMap = size;
+                Int64 bytesToMap = (offset % this.AllocationGranularity) + size;
                 Int64 viewOffset = offset - baseOffset;
 
                 // map the view
-                pView = Win32API.MapViewOfFile(hMMF, Win32API.FileMapAccess.FileMapRead, baseOffset, (int)bytesToMap);
+                pView = Win32API.MapViewOfFile(hMMF, Win32API.FileMapAccess.FileMapWrite, baseOffset, (int)bytesToMap);
                 if (pView == IntPtr.Zero)
                 {
                     throw new Win32Exception();
@@ -602,7 +604,7 @@ namespace PELRAVEL.CommandCenter
                 unsafe
                 {
                     byte* ptr = (byte*)pView.ToPointer() + viewOffset;
-                    UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, bytesToMap, bytesToMap, FileAccess.Write);
+                    UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, size, size, FileAccess.Write);
                     Formatter.Serialize(stream, obj);
 
                     // flush the memory
@@ -955,5 +957,22 @@ namespace PELRAVEL.CommandCenter
             }
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Lets the BinaryFormatter of SharedMemory build only this program's own types from the bytes
+    /// that another process left in the shared memory.
+    /// </summary>
+    internal sealed class SharedMemoryBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = typeof(SharedMemory).Assembly.GetType(typeName);
+            if (type == null || assemblyName != typeof(SharedMemory).Assembly.FullName)
+            {
+                throw new System.Runtime.Serialization.SerializationException("Type not allowed in shared memory: " + typeName);
+            }
+            return type;
+        }
     }
 }
