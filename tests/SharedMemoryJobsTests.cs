@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Threading;
+using System.Xml;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace PELRAVEL.CommandCenter.Tests
@@ -35,6 +39,60 @@ namespace PELRAVEL.CommandCenter.Tests
                 HttpResult result = server.Get(path);
                 Assert.Equal(200, result.Status);
                 Assert.Contains(expected, result.Body);
+            }
+        }
+
+        [Fact]
+        public void EmptyListsReadBack()
+        {
+            using (new ControlCenterStandIn("info|Test Processor|Test CPU 4.2 GHz|0\n"))
+            using (ServerHarness server = new ServerHarness())
+            {
+                MCCHMOCOVEntries ocov = new MCCHMOCOVEntries();
+                ReadBack(ocov, server.Get("/ocov").Body);
+                Assert.Empty(ocov.OCOVEntries);
+
+                MCCHMDRAMEntries dram = new MCCHMDRAMEntries();
+                ReadBack(dram, server.Get("/draminfo").Body);
+                Assert.Empty(dram.DRAMEntries);
+            }
+        }
+
+        static void ReadBack(IXmlSerializable entries, string xml)
+        {
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml)))
+            {
+                entries.ReadXml(reader);
+                Assert.True(reader.EOF);
+            }
+        }
+
+        [Fact]
+        public void SharedMemoryReadsBackOnlyItsOwnTypesAtAnUnalignedOffset()
+        {
+            string name = "MCCRSTestSharedMemory";
+            File.WriteAllBytes("/dev/shm/" + name, new byte[4 * Environment.SystemPageSize]);
+            try
+            {
+                using (SharedMemory mmf = new SharedMemory(name, Win32API.FileMapAccess.FileMapAllAccess))
+                {
+                    MCCHM_SHARED_MEMORY_INFO_ENTRY entry = new MCCHM_SHARED_MEMORY_INFO_ENTRY();
+                    entry.srcInfo = "Test CPU 4.2 GHz";
+                    int size = (int)mmf.Size(entry);
+                    // The object crosses the first allocation granularity boundary.
+                    long offset = mmf.AllocationGranularity - size / 2;
+                    mmf.Read(offset, entry, size);
+                    Assert.Equal("Test CPU 4.2 GHz", ((MCCHM_SHARED_MEMORY_INFO_ENTRY)mmf.Read(offset, size)).srcInfo);
+
+                    System.Collections.Generic.List<int> other = new System.Collections.Generic.List<int>();
+                    size = (int)mmf.Size(other);
+                    mmf.Read(offset, other, size);
+                    Assert.Throws<SerializationException>(delegate() { mmf.Read(offset, size); });
+                }
+            }
+            finally
+            {
+                File.Delete("/dev/shm/" + name);
             }
         }
 
@@ -80,30 +138,39 @@ namespace PELRAVEL.CommandCenter.Tests
         [Fact]
         public void ApplyOCOVCommitsValuesAndRefusesAnEmptyBody()
         {
-            using (new ControlCenterStandIn(DATA))
-            using (ServerHarness server = new ServerHarness())
+            // A host whose locale writes decimals with a comma; clients post them with a point.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                HttpResult applied = server.Post("/applyOCOV", "o_0=45");
-                Assert.Equal(200, applied.Status);
-                Assert.Contains("<message> Successfully applied new settings</message>", applied.Body);
+                using (new ControlCenterStandIn(DATA))
+                using (ServerHarness server = new ServerHarness())
+                {
+                    HttpResult applied = server.Post("/applyOCOV", "o_0=45.0");
+                    Assert.Equal(200, applied.Status);
+                    Assert.Contains("<message> Successfully applied new settings</message>", applied.Body);
 
-                string ocov = server.Get("/ocov").Body;
-                Assert.Contains("<name>Test Ratio</name><units>x</units><format>%.0f</format><data>45</data>", ocov);
-                Assert.Contains("<name>Test Clock</name><units>MHz</units><format>%.0f</format><data>101</data>", ocov);
+                    string ocov = server.Get("/ocov").Body;
+                    Assert.Contains("<name>Test Ratio</name><units>x</units><format>%.0f</format><data>45</data>", ocov);
+                    Assert.Contains("<name>Test Clock</name><units>MHz</units><format>%.0f</format><data>101</data>", ocov);
 
-                HttpResult empty = server.Post("/applyOCOV", "");
-                Assert.Equal(400, empty.Status);
-                Assert.Contains("The server request is empty", empty.Body);
+                    HttpResult empty = server.Post("/applyOCOV", "");
+                    Assert.Equal(400, empty.Status);
+                    Assert.Contains("The server request is empty", empty.Body);
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 
         [Fact]
-        public void MonitorOnlyDeniesOverclocking()
+        public void MonitorOnlyDeniesOverclockingAndPowerCommands()
         {
             using (new ControlCenterStandIn(DATA))
             using (ServerHarness server = new ServerHarness(true))
             {
-                foreach (HttpResult result in new[] { server.Get("/ocov"), server.Post("/applyOCOV", "o_0=45") })
+                foreach (HttpResult result in new[] { server.Get("/ocov"), server.Post("/applyOCOV", "o_0=45"), server.Get("/SHUTDOWN") })
                 {
                     Assert.Equal(403, result.Status);
                     Assert.Contains("<error><message>Access denied</message></error>", result.Body);
