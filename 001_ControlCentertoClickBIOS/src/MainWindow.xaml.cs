@@ -55,9 +55,13 @@ namespace ControlCenter_to_ClickBIOS
 
             iRead = ReadcmdString();
             
-            // -1 means the first argument named no known tool.
+            // -1 means the first argument named no known tool: the window closes and nothing is
+            // loaded or started.
             if (iRead == -1)
+            {
                 this.Close();
+                return;
+            }
 
             // Setting Topmost on and then off brings the window to the front once without keeping
             // it above other windows.
