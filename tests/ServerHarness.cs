@@ -195,7 +195,7 @@ namespace PELRAVEL.CommandCenter.Tests
             if (!this.Form.IsDisposed)
             {
                 BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
-                MCCRSListener listener = (MCCRSListener)typeof(PELRAVELCommandCenterRemoteServer).GetField("marsListener", field).GetValue(this.Form);
+                MCCRSListener listener = (MCCRSListener)typeof(PELRAVELCommandCenterRemoteServer).GetField("mccrsListener", field).GetValue(this.Form);
                 Thread listenerThread = (Thread)typeof(PELRAVELCommandCenterRemoteServer).GetField("listenerThread", field).GetValue(this.Form);
                 OnUi(listener.StopListening);
                 listenerThread.Join(10000);

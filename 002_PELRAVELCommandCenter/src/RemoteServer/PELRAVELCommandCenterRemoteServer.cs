@@ -21,7 +21,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
         /// Both fields are null whenever no listener is running. Every handler checks this before
         /// use.
         /// </summary>
-        private MCCRSListener marsListener;
+        private MCCRSListener mccrsListener;
         
         private System.Threading.Thread listenerThread;
         #endregion
@@ -51,7 +51,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             }
 
             // StartListening runs on its own thread so the tray's message loop stays responsive.
-            // If the MCCRSListener constructor throws, marsListener stays null and a tray click
+            // If the MCCRSListener constructor throws, mccrsListener stays null and a tray click
             // reports "Server not listening".
             try
             {
@@ -59,9 +59,9 @@ namespace PELRAVEL.CommandCenter.RemoteServer
                 // lines, a startup error among them, stay in it.
                 MCCRSLogger.ClearLog();
 
-                this.marsListener = new MCCRSListener(this);
+                this.mccrsListener = new MCCRSListener(this);
             
-                this.listenerThread = new Thread(new ThreadStart(this.marsListener.StartListening));
+                this.listenerThread = new Thread(new ThreadStart(this.mccrsListener.StartListening));
                 this.listenerThread.Start();
             }
             catch (Exception ex)
@@ -78,9 +78,9 @@ namespace PELRAVEL.CommandCenter.RemoteServer
         {
             // StopListening is asked first so StartListening can return on its own. Abort is used
             // only if the thread is still alive afterwards.
-            if (this.marsListener != null)
+            if (this.mccrsListener != null)
             {
-                this.marsListener.StopListening();
+                this.mccrsListener.StopListening();
             }
 
             if (this.listenerThread != null && this.listenerThread.IsAlive)
@@ -91,7 +91,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             // Nulling both fields marks the server as stopped for the tray click and any later
             // stop or restart.
             this.listenerThread = null;
-            this.marsListener = null;
+            this.mccrsListener = null;
         }
         #endregion
 
@@ -101,9 +101,9 @@ namespace PELRAVEL.CommandCenter.RemoteServer
         /// </summary>
         private void toolStripMenuItemExit_Click(object sender, EventArgs e)
         {
-            if (this.marsListener != null)
+            if (this.mccrsListener != null)
             {
-                this.marsListener.StopListening();
+                this.mccrsListener.StopListening();
             }
 
             if (this.listenerThread != null && this.listenerThread.IsAlive)
@@ -112,7 +112,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             }
 
             this.listenerThread = null;
-            this.marsListener = null;
+            this.mccrsListener = null;
 
             this.Close();
         }
@@ -204,9 +204,9 @@ namespace PELRAVEL.CommandCenter.RemoteServer
         {
             // The old listener is stopped before a new one is created. This constructor call is
             // not inside a try, so a failure here propagates out of the click handler.
-            if (this.marsListener != null)
+            if (this.mccrsListener != null)
             {
-                this.marsListener.StopListening();
+                this.mccrsListener.StopListening();
             }
 
             if (this.listenerThread != null && this.listenerThread.IsAlive)
@@ -215,10 +215,10 @@ namespace PELRAVEL.CommandCenter.RemoteServer
             }
 
             this.listenerThread = null;
-            this.marsListener = null;
+            this.mccrsListener = null;
 
-            this.marsListener = new MCCRSListener(this);
-            this.listenerThread = new Thread(new ThreadStart(this.marsListener.StartListening));
+            this.mccrsListener = new MCCRSListener(this);
+            this.listenerThread = new Thread(new ThreadStart(this.mccrsListener.StartListening));
             this.listenerThread.Start();
         }
 
@@ -229,11 +229,11 @@ namespace PELRAVEL.CommandCenter.RemoteServer
         {
             // A right click is left to the context menu, so only other buttons show the balloon.
             if (e.Button == MouseButtons.Right) return;
-            if (this.marsListener != null)
+            if (this.mccrsListener != null)
             {
                 try
                 {
-                    string portString = this.marsListener.Port.ToString();
+                    string portString = this.mccrsListener.Port.ToString();
                     // The loopback address is always listed first. With the "*" address, the IPv4
                     // addresses of every adapter that is up are added after it.
                     string message = "Server listening for requests on: \n" + "http://127.0.0.1:" + portString + "/";
@@ -262,7 +262,7 @@ namespace PELRAVEL.CommandCenter.RemoteServer
                     {
                         // With a specific address, the listener's own prefixes are shown instead
                         // of enumerating adapters.
-                        this.notifyIcon.ShowBalloonTip(100, Application.ProductName, "Server listening for requests on: \n" + this.marsListener.GetPrefixes(), ToolTipIcon.Info);
+                        this.notifyIcon.ShowBalloonTip(100, Application.ProductName, "Server listening for requests on: \n" + this.mccrsListener.GetPrefixes(), ToolTipIcon.Info);
                     }
                 }
                 catch (Exception ex)
