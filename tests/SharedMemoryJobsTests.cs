@@ -81,12 +81,12 @@ namespace PELRAVEL.CommandCenter.Tests
                     int size = (int)mmf.Size(entry);
                     // The object crosses the first allocation granularity boundary.
                     long offset = mmf.AllocationGranularity - size / 2;
-                    mmf.Read(offset, entry, size);
+                    mmf.Write(offset, entry, size);
                     Assert.Equal("Test CPU 4.2 GHz", ((MCCHM_SHARED_MEMORY_INFO_ENTRY)mmf.Read(offset, size)).srcInfo);
 
                     System.Collections.Generic.List<int> other = new System.Collections.Generic.List<int>();
                     size = (int)mmf.Size(other);
-                    mmf.Read(offset, other, size);
+                    mmf.Write(offset, other, size);
                     Assert.Throws<SerializationException>(delegate() { mmf.Read(offset, size); });
                 }
             }

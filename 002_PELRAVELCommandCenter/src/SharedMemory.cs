@@ -527,8 +527,7 @@ namespace PELRAVEL.CommandCenter
                 {
                     byte* ptr = (byte*)pView.ToPointer() + viewOffset;
                     UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, bytesToMap, bytesToMap, FileAccess.Read);
-                    object obj = Formatter.Deserialize(stream);
-                    return obj;
+                    return Formatter.Deserialize(stream);
                 }
             }
             finally
@@ -566,8 +565,7 @@ namespace PELRAVEL.CommandCenter
                 {
                     byte* ptr = (byte*)pView.ToPointer() + viewOffset;
                     UnmanagedMemoryStream stream = new UnmanagedMemoryStream(ptr, size, size, FileAccess.Read);
-                    object obj = Formatter.Deserialize(stream);
-                    return obj;
+                    return Formatter.Deserialize(stream);
                 }
             }
             finally
@@ -583,7 +581,7 @@ namespace PELRAVEL.CommandCenter
         //
         // Serialize obj(size bytes) into the shared memory
         //
-        public void Read(long offset, object obj, int size)
+        public void Write(long offset, object obj, int size)
         {
             IntPtr pView = IntPtr.Zero;
             try
@@ -911,11 +909,11 @@ namespace PELRAVEL.CommandCenter
         //
         // return obj size
         //
-        public long Size(object T)
+        public long Size(object obj)
         {
             MemoryStream tmpStream = new MemoryStream();
             BinaryFormatter bf = new BinaryFormatter();
-            bf.Serialize(tmpStream, T);
+            bf.Serialize(tmpStream, obj);
             return tmpStream.Length;
         }
 
