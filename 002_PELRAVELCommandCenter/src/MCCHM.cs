@@ -162,9 +162,9 @@ namespace PELRAVEL.CommandCenter
             get
             {
                 List<MCCHMOCOVEntry> result = new List<MCCHMOCOVEntry>();
-                for (int i = 0; i < (int)header.OCOVEntryCount; i++)
+                for (int i = 0; i < header.OCOVEntryCount; i++)
                 {
-                    if ((float)ocovEntries[i].Data != float.MaxValue)
+                    if (ocovEntries[i].Data != float.MaxValue)
                         result.Add(ocovEntries[i]);
                 }
                 return result.ToArray();
@@ -341,12 +341,12 @@ namespace PELRAVEL.CommandCenter
         /// When the count is zero, Count - 1 wraps around to uint.MaxValue, so the bound check
         /// passes and the indexing that follows throws.
         /// </summary>
-        internal void ReloadOCOVEntry(uint gpuIndex)
+        internal void ReloadOCOVEntry(uint index)
         {
-            if (gpuIndex < 0 || gpuIndex > header.OCOVEntryCount - 1)
+            if (index < 0 || index > header.OCOVEntryCount - 1)
                 throw new ArgumentOutOfRangeException();
 
-            LoadOCOVEntry(gpuIndex);
+            LoadOCOVEntry(index);
         }
 
         internal void ReloadMonitorEntry(uint index)

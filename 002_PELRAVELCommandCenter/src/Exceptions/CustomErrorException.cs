@@ -14,7 +14,7 @@ namespace PELRAVEL.CommandCenter.Exceptions
     /// </summary>
     internal string ErrorMessage
     {
-      get { return(Message.ToString()); }
+      get { return(Message); }
     }
 
     internal CustomErrorException(string errorMessage): base(errorMessage)

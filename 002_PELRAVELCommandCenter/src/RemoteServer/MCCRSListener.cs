@@ -780,8 +780,8 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 
 		private string formatResponse(String responseString)
 		{
-			responseString = responseString.Substring(responseString.IndexOf(Convert.ToChar(0x3C)));
-			return responseString.Substring(0, responseString.LastIndexOf(Convert.ToChar(0x3E))+1);
+			responseString = responseString.Substring(responseString.IndexOf('<'));
+			return responseString.Substring(0, responseString.LastIndexOf('>')+1);
 		}
 
 		private void setResponseStatus(HttpListenerResponse response, HttpStatusCode statusCode, string description)
