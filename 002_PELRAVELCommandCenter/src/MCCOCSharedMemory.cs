@@ -5,7 +5,7 @@ namespace PELRAVEL.CommandCenter
 {
     /// <summary>
     /// Reads/writes OCOV area of shared memory between client and MAHMService service.  
-    /// This class is only used internally by MSICC, client communicates with MSICC 
+    /// This class is only used internally by PELRAVEL Command Center, client communicates with PELRAVEL Command Center 
     /// for overclocking information.
     /// </summary>
 	internal class MCCOCSharedMemory
