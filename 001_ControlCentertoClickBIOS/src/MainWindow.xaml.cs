@@ -147,11 +147,10 @@ namespace ControlCenter_to_ClickBIOS
             double dLeft = 0;
             double dTop = 0;
 
-            bool blag100 = false;
+            bool b125Or150 = false;
 
             System.Drawing.Rectangle oMoniterData = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
-            Int32 dScreenHeight = oMoniterData.Height;
-            Int32 dScreenWidth = oMoniterData.Width;
+            Int32 iScreenWidth = oMoniterData.Width;
 
             System.Drawing.Rectangle workingArea = System.Windows.Forms.SystemInformation.WorkingArea;
             Int32 iWorkLeft = workingArea.Left;
@@ -190,7 +189,7 @@ namespace ControlCenter_to_ClickBIOS
 
 
             // LogPixels holds the system DPI. 96 gives a scale of 1.0; 120 gives 1.25 and 144
-            // gives 1.2, both also setting blag100. Any other parsed value is divided by 100 as it
+            // gives 1.2, both also setting b125Or150. Any other parsed value is divided by 100 as it
             // stands, e.g. 192 gives 1.92. A missing key or value gives 1.
             keyValue = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", false);
             if (keyValue != null)
@@ -207,12 +206,12 @@ namespace ControlCenter_to_ClickBIOS
                     else if (dDisplaySize == 120)       //125%
                     {
                         dDisplaySize = 125;
-                        blag100 = true;
+                        b125Or150 = true;
                     }
                     else if(dDisplaySize == 144)        //150%
                     {
                         dDisplaySize = 120;
-                        blag100 = true;
+                        b125Or150 = true;
                     }
 
                     dDisplaySize /= 100;
@@ -239,14 +238,14 @@ namespace ControlCenter_to_ClickBIOS
             dLeft = (this.Width - ImageGIF.Width) / 2 / dDisplaySize;
             dTop = (this.Height - ImageGIF.Height) / 2 / dDisplaySize;
 
-            // With blag100 set, the 1.25 scale on screens at least 1024 pixels wide moves the
+            // With b125Or150 set, the 1.25 scale on screens at least 1024 pixels wide moves the
             // frame 50 up and 50 left. The 1.2 scale and narrower 1.25 screens pin it to the
             // top-left corner.
-            if (blag100 == true)
+            if (b125Or150 == true)
             {
                 if (dDisplaySize == 1.25)
                 {
-                    if (dScreenWidth > 1023)
+                    if (iScreenWidth > 1023)
                     {
                         dLeft = dLeft - 50;
                         dTop = dTop - 50;
@@ -367,8 +366,6 @@ namespace ControlCenter_to_ClickBIOS
             dLeft = Canvas.GetLeft(ImageGIF);
             dTop = Canvas.GetTop(ImageGIF);
 
-            lblVersion = new Label();
-
             if (icmdType == CONTROLCENTER)                  //C to C
             {
                 ImgSrc = new BitmapImage(new Uri("image\\Click_Bios\\CBBG.bmp", UriKind.Relative));
@@ -406,7 +403,6 @@ namespace ControlCenter_to_ClickBIOS
             }
             else if(icmdType == CLICKBIOS)                  //C to C
             {
-                ImgSrc = null;
                 ImgSrc = new BitmapImage(new Uri("image\\ControlCenter\\ControlCenter_loading.bmp", UriKind.Relative));
                 Canvas_GIF.Children.Add(ImageGIFLoad);
                 ImageGIFLoad.Source = ImgSrc;
@@ -462,7 +458,6 @@ namespace ControlCenter_to_ClickBIOS
             dLeft = Canvas.GetLeft(ImageGIF);
             dTop = Canvas.GetTop(ImageGIF);
 
-            ImgSrc = null;
             ImgSrc = new BitmapImage(new Uri("image\\Click_Bios\\CBBG.bmp", UriKind.Relative));
             Canvas_GIF.Children.Add(ImageGIFLoad);
             ImageGIFLoad.Source = ImgSrc;
