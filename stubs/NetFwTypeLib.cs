@@ -1,7 +1,7 @@
 // Stand-in for the Windows Firewall COM type library (NetFwTypeLib), which is not on this machine.
 // It holds only the interfaces, members and enum value that MCCRSListener.OpenFirewall uses, so
-// the server compiles; under Mono the firewall COM object cannot be created, getFWInstance
-// returns null and OpenFirewall returns before any of these is called.
+// the server compiles. MCCRSListener calls OpenFirewall on Windows only, so off Windows none of
+// these is called (Mono cannot create the firewall COM object, and on x86-64 trying aborts it).
 using System.Collections;
 
 namespace NetFwTypeLib

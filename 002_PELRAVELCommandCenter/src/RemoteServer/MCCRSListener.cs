@@ -74,7 +74,8 @@ namespace PELRAVEL.CommandCenter.RemoteServer
 			MCCRSLogger.LogMessage("port: " + port.ToString());
 
 			MCCRSLogger.LogMessage("Checking Windows firewall for an exception for port: " + port.ToString());
-			OpenFirewall(port);
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				OpenFirewall(port);
 
 			server = new HttpListener();
 			HttpListenerPrefixCollection pref = server.Prefixes;
